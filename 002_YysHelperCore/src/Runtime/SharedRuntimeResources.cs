@@ -21,9 +21,9 @@ public sealed class SharedRuntimeResources : IDisposable
     public TemplateStore Templates { get; }
     public HalconVisionEngine Vision { get; private set; }
 
-    public event Action? ConfigChanged;
-    public event Action? TemplatesChanged;
-    public event Action? VisionChanged;
+    public event System.Action? ConfigChanged;
+    public event System.Action? TemplatesChanged;
+    public event System.Action? VisionChanged;
 
     public void SaveConfig()
     {

@@ -8,13 +8,13 @@ namespace YysHelper.Core.Runtime;
 /// </summary>
 public sealed class TaskRunSignals
 {
-    private readonly Action _cancel;
+    private readonly System.Action _cancel;
     private long _lastTouchTicks;
     private string? _naturalReason;
     private string? _abortReason;
     private readonly object _sync = new();
 
-    public TaskRunSignals(Action cancel)
+    public TaskRunSignals(System.Action cancel)
     {
         _cancel = cancel;
         _lastTouchTicks = Environment.TickCount64;

@@ -72,7 +72,7 @@ public sealed class DeviceSession : IDisposable
     internal CancellationToken CancellationToken => CurrentToken;
 
     public event Action<byte[]>? FrameCaptured;
-    public event Action? StateChanged;
+    public event System.Action? StateChanged;
     public event Action<IGameTask>? TaskStarted;
     /// <summary>检测到任务已完成或待命，但全局进度只增加一次。</summary>
     public event Action<IGameTask, int>? TaskResumed;

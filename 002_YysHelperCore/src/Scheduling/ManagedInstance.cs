@@ -16,7 +16,8 @@ public enum TaskOutcome
     RoundCompleted,
     NaturalEnd,
     Failed,
-    Waiting
+    Waiting,
+    Succeeded
 }
 
 public enum InstanceSessionState
@@ -31,5 +32,6 @@ public enum InstanceSessionState
     Stopping,
     Completed,
     Faulted,
-    Stopped
+    Stopped,
+    Disposed
 }
