@@ -44,7 +44,6 @@ public sealed class HTuple : IDisposable
     private readonly object[] _values;
 
     public HTuple(params object[] values) => _values = values;
-    public HTuple(IntPtr pointer) => _values = [pointer];
 
     public int Length => _values.Length;
     public double D => Convert.ToDouble(First());

@@ -86,8 +86,9 @@ public sealed class AdbBackend : IDeviceBackend, IGameLaunchBackend, IGamePackag
 
     public void KeyBack() => Shell("input", "keyevent", "4");
 
+    // 未安装时 pm path 以非零码退出，不算错误。
     public bool IsPackageInstalled(string packageName, int timeoutMs, CancellationToken cancellationToken) =>
-        Shell(timeoutMs, "pm", "path", packageName).Contains("package:", StringComparison.Ordinal);
+        Adb.Run(_adbPath, Serial, ["shell", "pm", "path", packageName], timeoutMs).Stdout.Contains("package:", StringComparison.Ordinal);
 
     public void LaunchPackage(string packageName, int timeoutMs, CancellationToken cancellationToken) =>
         Shell(timeoutMs, "monkey", "-p", packageName, "-c", "android.intent.category.LAUNCHER", "1");

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -123,7 +122,8 @@ public sealed class LicenseRuntime : IDisposable
     {
         try
         {
-            using var response = await Http.PostAsJsonAsync(origin, request, cancellationToken).ConfigureAwait(false);
+            using var content = new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, "application/json");
+            using var response = await Http.PostAsync(origin, content, cancellationToken).ConfigureAwait(false);
             var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             return JsonSerializer.Deserialize<LicenseServerResponse>(body)
                    ?? throw new LicenseServerException($"{origin} 返回空响应");
