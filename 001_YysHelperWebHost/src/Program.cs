@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using YysHelper.Core;
 using YysHelper.Core.Licensing;
 using YysHelper.Core.Runtime;
@@ -20,9 +21,11 @@ public static class Program
         }
         Console.WriteLine(host.Server.Url);
         var exit = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; exit.TrySetResult(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => exit.TrySetResult();
+        // Ctrl+C 与终止信号：停止服务器（离开登记表）与各会话后退出。
+        var signals = new[] { PosixSignal.SIGINT, PosixSignal.SIGTERM, PosixSignal.SIGQUIT }
+            .Select(signal => PosixSignalRegistration.Create(signal, context => { context.Cancel = true; exit.TrySetResult(); })).ToList();
         await exit.Task.ConfigureAwait(false);
+        signals.ForEach(registration => registration.Dispose());
         await host.DisposeAsync().ConfigureAwait(false);
         return 0;
     }

@@ -59,7 +59,7 @@ public sealed class VisionTests : IDisposable
         Assert.NotNull(loose.Find(three, "test.target", [550, 150, 200, 150]));
         var all = loose.FindAll(three, "test.target", [0, 0, W, H], 8);
         Assert.Equal(3, all.Count);
-        Assert.Single(loose.FindAll(three, "test.target", [0, 0, 700, 400], 8).Where(m => m.CenterX > 600));
+        Assert.Single(loose.FindAll(three, "test.target", [0, 0, 700, 400], 8), m => m.CenterX > 600);
     }
 
     [Fact]
