@@ -60,6 +60,9 @@ public sealed class PreviewBridge(string adbPath, Func<string?> serialProvider, 
         {
             await foreach (var message in queue.Reader.ReadAllAsync(CancellationToken.None).ConfigureAwait(false))
                 await ws.SendAsync(message, WebSocketMessageType.Binary, true, ct).ConfigureAwait(false);
+            // 视频流结束：关闭连接，页面随后重连。
+            if (ws.State == WebSocketState.Open)
+                await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "视频流已结束", CancellationToken.None).ConfigureAwait(false);
         }, CancellationToken.None);
         try
         {

@@ -18,6 +18,7 @@ async function api(method, path, body) {
   let data = null;
   try { data = text ? JSON.parse(text) : null; } catch (e) { data = null; }
   if (data && 'ok' in data && typeof data.message === 'string') show((data.ok ? '✔ ' : '✘ ') + data.message);
+  else if (data && 'ok' in data) show(data.ok ? `✔ ${method} ${path} 完成` : `✘ ${method} ${path} 失败`);
   else if (!res.ok) show(`✘ ${method} ${path}：HTTP ${res.status}`);
   return data;
 }

@@ -25,7 +25,6 @@ public sealed class HybridDeviceBackend : IDeviceBackend, IGameLaunchBackend, IG
             return false;
         backend = new HybridDeviceBackend(adb, client!);
         message = "MuMu IPC 后端已启用：" + client!.Description;
-        log.Info(message);
         return true;
     }
 
