@@ -38,7 +38,6 @@ public sealed partial class Workbench : IWorkbenchProvider, IRunControlWorkbench
 
     public event Action<WorkbenchLogDto>? LogWritten;
 
-    public InstanceProfile Profile => _profile;
     public DeviceSession? Session { get { lock (_sync) return _session; } }
     public string? Serial => Session?.Device?.Serial;
     public string StateText => StateName(Session?.State);
@@ -53,8 +52,7 @@ public sealed partial class Workbench : IWorkbenchProvider, IRunControlWorkbench
         var device = session?.Device;
         var run = _resources.Config.Run;
         var templates = _resources.Templates.Templates.Where(template => template.Required).ToList();
-        var elapsed = progress?.RunStartedAt is { } started && session!.State is not InstanceSessionState.Discovered
-            ? (DateTime.Now - started).TotalSeconds : 0;
+        var elapsed = progress?.RunStartedAt is { } started ? (DateTime.Now - started).TotalSeconds : 0;
         var completed = progress?.CompletedRuns ?? 0;
         var stages = progress?.StageLabels ?? [];
         string? screen = null;

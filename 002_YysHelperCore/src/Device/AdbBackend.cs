@@ -20,7 +20,6 @@ public sealed class AdbBackend : IDeviceBackend, IGameLaunchBackend, IGamePackag
     }
 
     public string Serial { get; }
-    public string AdbPath => _adbPath;
     public string? GamePackage { get; private set; }
     public bool IsConnected => !_disposed;
 
