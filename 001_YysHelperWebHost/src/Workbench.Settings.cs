@@ -25,7 +25,6 @@ public sealed partial class Workbench : ISettingsWorkbench
             if (!int.TryParse(part, out var port) || port is <= 0 or > 65535) return (false, $"端口列表格式错误：{part}");
             ports.Add(port);
         }
-        if (ports.Count == 0) return (false, "端口列表不能为空");
 
         var c = _resources.Config;
         if (s.ReferenceWidth != c.Vision.ReferenceWidth || s.ReferenceHeight != c.Vision.ReferenceHeight)

@@ -110,8 +110,8 @@ public sealed partial class Workbench : ITemplateWorkbench
         var store = _resources.Templates;
         var template = store.Templates.FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.Ordinal));
         if (template is null) return (false, "模板不存在");
-        foreach (var variant in template.EnabledVariants.Concat(template.Variants).Where(item => item.Exists))
-            File.Delete(variant.FullPath);
+        foreach (var path in template.Variants.Select(variant => variant.FullPath).Prepend(template.FullPath).Where(File.Exists))
+            File.Delete(path);
         _resources.Vision.RemoveTemplate(name);
         var builtin = TemplateCatalog.CreateDefaultIndex().Templates.Any(item => item.Name == name);
         if (builtin) template.Variants.Clear();

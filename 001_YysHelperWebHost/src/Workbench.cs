@@ -17,21 +17,18 @@ public sealed partial class Workbench : IWorkbenchProvider, IRunControlWorkbench
     private readonly MultiInstanceManager _manager;
     private readonly InstanceProfile _profile;
     private readonly LicenseRuntime _license;
-    private readonly string _registryPath;
     private readonly object _sync = new();
     private readonly List<WorkbenchLogDto> _logs = new();
     private readonly List<string> _recentRounds = new();
     private DeviceSession? _session;
     private (HalconVisionEngine Vision, bool Ok)? _selfCheck;
 
-    public Workbench(SharedRuntimeResources resources, MultiInstanceManager manager, InstanceProfile profile, LicenseRuntime license,
-        string? registryPath = null)
+    public Workbench(SharedRuntimeResources resources, MultiInstanceManager manager, InstanceProfile profile, LicenseRuntime license)
     {
         _resources = resources;
         _manager = manager;
         _profile = profile;
         _license = license;
-        _registryPath = registryPath ?? InstanceRegistry.DefaultPath;
         _updates = new UpdateService(resources);
         _updates.Log += Info;
     }
@@ -62,7 +59,7 @@ public sealed partial class Workbench : IWorkbenchProvider, IRunControlWorkbench
         return new WorkbenchSnapshot
         {
             Hosted = true,
-            Version = Version,
+            Version = UpdateService.CurrentVersion,
             ProfileId = _profile.Id,
             State = StateName(session?.State),
             StateCode = (session?.State ?? InstanceSessionState.Discovered).ToString(),
@@ -139,7 +136,7 @@ public sealed partial class Workbench : IWorkbenchProvider, IRunControlWorkbench
     {
         var profile = _resources.Config.MultiInstance.Instances.FirstOrDefault(item => string.Equals(item.Id, id, StringComparison.Ordinal));
         if (profile is null) return (false, $"没有 id 为 {id} 的实例配置");
-        if (new InstanceRegistry(_registryPath).Load(InstanceRegistry.StaleAfter).Any(entry => entry.ProfileId == id))
+        if (new InstanceRegistry(InstanceRegistry.DefaultPath).Load(InstanceRegistry.StaleAfter).Any(entry => entry.ProfileId == id))
             return (false, $"实例 {id} 已在运行");
         var executable = Environment.ProcessPath ?? "dotnet";
         var psi = new ProcessStartInfo(executable) { UseShellExecute = false };
@@ -168,8 +165,6 @@ public sealed partial class Workbench : IWorkbenchProvider, IRunControlWorkbench
     {
         StopOcrCollect();
     }
-
-    private static string Version => typeof(Workbench).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     private DeviceSession Attach(DeviceSession session)
     {

@@ -15,14 +15,13 @@ public sealed class HObject : IDisposable
     internal int Width, Height;
     internal byte[][] Channels = [];
     internal Rectangle Domain;
-    internal bool IsRegion;
     private Pyramid? _pyramid;
     private HObject? _source;
 
     internal static HObject Image(int width, int height, byte[][] channels) =>
         new() { Width = width, Height = height, Channels = channels, Domain = new Rectangle(0, 0, width, height) };
 
-    internal static HObject Region(Rectangle rect) => new() { IsRegion = true, Domain = rect };
+    internal static HObject Region(Rectangle rect) => new() { Domain = rect };
 
     internal HObject WithDomain(Rectangle domain) =>
         new() { Width = Width, Height = Height, Channels = Channels, Domain = domain, _source = _source ?? this };

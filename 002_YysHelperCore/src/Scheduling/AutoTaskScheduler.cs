@@ -106,7 +106,6 @@ public sealed class AutoTaskScheduler : IDisposable
         }
         finally
         {
-            _context.Signals = null;
             StateChanged?.Invoke(SchedulerState.Idle);
         }
     }
