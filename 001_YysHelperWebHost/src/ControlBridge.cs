@@ -84,7 +84,7 @@ public sealed class ControlBridge(string adbPath, Func<string?> serialProvider, 
             var screen = match.Success ? new Size(int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value)) : Size.Empty;
             var located = gamePackage is null ? null : GameDisplayLocator.Resolve(adbPath, serial, gamePackage, 8000);
             target = (screen, located?.DisplayId);
-            if (!screen.IsEmpty) _targets[serial] = target;
+            if (!screen.IsEmpty && (gamePackage is null || located is not null)) _targets[serial] = target;
         }
         display = target.Display;
         if (target.Screen.IsEmpty || w <= 0 || h <= 0) return (x, y);

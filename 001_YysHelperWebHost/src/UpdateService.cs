@@ -98,7 +98,8 @@ public sealed class UpdateService(SharedRuntimeResources resources)
             {
                 var target = Path.Combine(AppContext.BaseDirectory, Path.GetRelativePath(temp, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Move(file, target, true);
+                if (File.Exists(target)) File.Move(target, target + ".old", true);
+                File.Move(file, target);
             }
             _package = null;
             Set("installed", $"已安装 {_remoteVersion}，重启程序后完成更新");
@@ -124,7 +125,7 @@ public sealed class UpdateService(SharedRuntimeResources resources)
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, candidate);
                 request.Headers.UserAgent.Add(new ProductInfoHeaderValue("YysHelper", CurrentVersion));
-                if (!string.IsNullOrEmpty(Settings.GitHubToken)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Settings.GitHubToken);
+                if (candidate == url && !string.IsNullOrEmpty(Settings.GitHubToken)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Settings.GitHubToken);
                 using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
                 var total = response.Content.Headers.ContentLength ?? 0;
