@@ -71,6 +71,7 @@ public sealed class ScrcpyVideoSession
     public async Task StartAsync(CancellationToken ct = default)
     {
         if (_running) return;
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         Exception? lastError = null;
         for (var attempt = 1; attempt <= 3; attempt++)
@@ -82,6 +83,7 @@ public sealed class ScrcpyVideoSession
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
+                await CleanupTransportAsync().ConfigureAwait(false);
                 throw;
             }
             catch (Exception ex)
@@ -92,6 +94,8 @@ public sealed class ScrcpyVideoSession
                 if (attempt < 3) await Task.Delay(500, _cts.Token).ConfigureAwait(false);
             }
         }
+        _cts.Dispose();
+        _cts = null;
         throw new InvalidOperationException("视频会话启动失败: " + lastError?.Message, lastError);
     }
 
@@ -296,6 +300,7 @@ public sealed class ScrcpyVideoSession
             if (_serverProc is { HasExited: false }) _serverProc.Kill(entireProcessTree: true);
         }
         catch { }
+        _serverProc?.Dispose();
         _serverProc = null;
         if (_socketName is not null)
         {

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -30,6 +31,7 @@ public sealed class WebPreviewServer
     private int _port;
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private static readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> SendGates = new();
 
     public string? Url { get; private set; }
     public string? LocalUrl { get; private set; }
@@ -56,6 +58,7 @@ public sealed class WebPreviewServer
     private string _token = "";
     private readonly object _logSocketGate = new();
     private readonly List<WebSocket> _logSockets = new();
+    private Action<WorkbenchLogDto>? _logWritten;
     private WebApplication? _app;
 
     public async Task<string> StartAsync(CancellationToken ct = default)
@@ -421,7 +424,7 @@ public sealed class WebPreviewServer
         });
         if (_workbench is not null)
         {
-            _workbench.LogWritten += dto =>
+            _workbench.LogWritten += _logWritten = dto =>
             {
                 var json = JsonSerializer.Serialize(dto, JsonOptions);
                 WebSocket[] sockets;
@@ -430,7 +433,13 @@ public sealed class WebPreviewServer
             };
         }
 
-        await app.StartAsync(ct).ConfigureAwait(false);
+        try { await app.StartAsync(ct).ConfigureAwait(false); }
+        catch
+        {
+            if (_workbench is not null) _workbench.LogWritten -= _logWritten;
+            await app.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         _app = app;
         Url = $"http://{(lanBound ? lanIp : "127.0.0.1")}:{port}/?t={token}";
         LocalUrl = $"http://127.0.0.1:{port}/?t={token}";
@@ -446,8 +455,10 @@ public sealed class WebPreviewServer
 
     public async Task StopAsync()
     {
-        _heartbeat?.Dispose();
+        // 等正在执行的心跳结束，免得它在移除之后又把本进程登记回去。
+        if (_heartbeat is not null) await _heartbeat.DisposeAsync().ConfigureAwait(false);
         _heartbeat = null;
+        if (_workbench is not null) _workbench.LogWritten -= _logWritten;
         _registry?.Remove(Environment.ProcessId);
         _registry = null;
         var app = _app;
@@ -535,12 +546,16 @@ public sealed class WebPreviewServer
 
     private static async Task BroadcastTextAsync(WebSocket socket, string text)
     {
+        // 同一连接同时只能有一个发送：连续的日志行逐条排队发出。
+        var gate = SendGates.GetValue(socket, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync().ConfigureAwait(false);
         try
         {
             if (socket.State == WebSocketState.Open)
                 await SendTextAsync(socket, text, CancellationToken.None).ConfigureAwait(false);
         }
         catch { }
+        finally { gate.Release(); }
     }
 
     private static int FindFreePort(int start, bool anyInterface = false)

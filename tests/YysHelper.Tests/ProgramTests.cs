@@ -98,6 +98,20 @@ public sealed class ProgramTests : IAsyncLifetime
         await live.ConnectAsync(new Uri(Url("/state").Replace("http", "ws")), CancellationToken.None);
         received = await live.ReceiveAsync(buffer, CancellationToken.None);
         Assert.Contains("\"profileId\":\"mumu-0\"", Encoding.UTF8.GetString(buffer, 0, received.Count));
+
+        // A restarted server sends each log line once.
+        await _host.Server.StopAsync();
+        var url = await _host.Server.StartAsync();
+        (_base, _token) = (url[..url.IndexOf("/?t=")], url[(url.IndexOf("?t=") + 3)..]);
+        using var again = new ClientWebSocket();
+        await again.ConnectAsync(new Uri(Url("/logs").Replace("http", "ws")), CancellationToken.None);
+        await again.ReceiveAsync(buffer, CancellationToken.None);
+        foreach (var line in new[] { "第一行", "第二行" })
+        {
+            _host.Workbench.Info(line);
+            received = await again.ReceiveAsync(buffer, CancellationToken.None);
+            Assert.Contains(line, JsonDocument.Parse(buffer.AsMemory(0, received.Count)).RootElement.GetProperty("message").GetString());
+        }
     }
 
     [Fact]

@@ -48,6 +48,12 @@ public sealed class RuntimeTests : IDisposable
         Assert.Equal(TemplateCatalog.CreateDefaultIndex().Templates.Count + 1, store.Templates.Count);
         Assert.Contains(store.MissingRequired, template => template.Name == "home.explore");
         Assert.Contains("common.exit_cancel", File.ReadAllText(index));
+
+        // An index that can be neither read nor backed up is left as it is.
+        var saved = File.ReadAllText(index);
+        using (new FileStream(index, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => new TemplateStore(index, _dir));
+        Assert.Equal(saved, File.ReadAllText(index));
     }
 
     [Fact]

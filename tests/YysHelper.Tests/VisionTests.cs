@@ -40,6 +40,12 @@ public sealed class VisionTests : IDisposable
         using var empty = engine.CreateFrame(Screen());
         Assert.Null(engine.Find(empty, "test.target"));
         Assert.Null(engine.Find(frame, "unknown.template"));
+
+        // A removed template is gone from every device resolution seen before.
+        using var small = engine.CreateFrame(TestEnv.GrayPng(TestEnv.Noise(W / 2, H / 2, 2), W / 2));
+        engine.Find(small, "test.target");
+        engine.RemoveTemplate("test.target");
+        Assert.Null(engine.Find(frame, "test.target"));
     }
 
     [Fact]

@@ -58,10 +58,13 @@ public sealed class SharedRuntimeResources : IDisposable
             throw new InvalidOperationException(check.Message);
         }
 
-        next.LoadTemplates(Templates.Templates);
-        var old = Vision;
-        Vision = next;
-        old.Dispose();
+        lock (_saveGate)
+        {
+            next.LoadTemplates(Templates.Templates);
+            var old = Vision;
+            Vision = next;
+            old.Dispose();
+        }
         VisionChanged?.Invoke();
     }
 

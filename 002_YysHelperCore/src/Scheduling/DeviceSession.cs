@@ -270,6 +270,7 @@ public sealed class DeviceSession : IDisposable
         }
 
         if (TaskContext is not null) TaskContext.StageChanged -= OnTaskStageChanged;
+        if (TaskContext is not null && !ReferenceEquals(TaskContext.Game, Game)) TaskContext.Game.FrameCaptured -= OnFrameCaptured;
         Scheduler?.Dispose();
         lock (_progressSync)
         {
@@ -355,7 +356,8 @@ public sealed class DeviceSession : IDisposable
 
     private void AttachDevice(IDeviceBackend device)
     {
-        if (Game is not null) Game.FrameCaptured -= OnFrameCaptured;
+        // 运行中的任务仍用旧的控制器，它的帧继续送往预览，直到下一次启动任务。
+        if (Game is not null && !ReferenceEquals(Game, TaskContext?.Game)) Game.FrameCaptured -= OnFrameCaptured;
         Device = device;
         Game = new GameControl(device, _resources.Vision, _resources.Config.Run, Log)
         {

@@ -84,7 +84,8 @@ public sealed class HalconVisionEngine : IDisposable
         lock (_sync)
         {
             _definitions.RemoveAll(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (_models.Remove(name, out var entries)) foreach (var entry in entries) entry.Dispose();
+            foreach (var profile in _profileStates.Values)
+                if (profile.Models.Remove(name, out var entries)) foreach (var entry in entries) entry.Dispose();
         }
     }
 

@@ -189,6 +189,8 @@ public sealed class TemplateStore
                 }
                 catch
                 {
+                    // 无法备份时不能用默认索引覆盖用户的索引。
+                    throw;
                 }
                 Index = TemplateCatalog.CreateDefaultIndex();
                 Save();
