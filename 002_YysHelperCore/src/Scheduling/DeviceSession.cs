@@ -119,21 +119,21 @@ public sealed class DeviceSession : IDisposable
 
         var connect = await Task.Run(() => AdbBackend.ConnectToPort(_resources.Config.Device.AdbPath,
             Profile.AdbPort, _resources.Config.Device.ConnectTimeoutMs), token).ConfigureAwait(false);
-        if (connect.Backend is not { } key)
+        if (connect.Backend is not { } adb)
         {
             Log.Error(connect.Message);
             SetState(InstanceSessionState.Faulted);
             throw new InvalidOperationException(connect.Message);
         }
 
-        (key as IGamePackageAware)?.SetGamePackage(_resources.Config.Device.GamePackageName);
+        (adb as IGamePackageAware)?.SetGamePackage(_resources.Config.Device.GamePackageName);
 
         // 截图/按键走 MuMu IPC（命令不落盘，无 adbd root 无法跑的都能走）；环境管理留 ADB。
-        IDeviceBackend backend = key;
+        IDeviceBackend backend = adb;
         var mode = (_resources.Config.Device.BackendMode ?? "adb").Trim();
         if (!string.Equals(mode, "adb", StringComparison.OrdinalIgnoreCase))
         {
-            if (HybridDeviceBackend.TryCreate(key, MuMu.CliPath, MuMu.InstanceIndex,
+            if (HybridDeviceBackend.TryCreate(adb, MuMu.CliPath, MuMu.InstanceIndex,
                 _resources.Config.Device.GamePackageName, _resources.Config, Log,
                 out var hybrid, out var hybridMessage))
             {
@@ -147,7 +147,7 @@ public sealed class DeviceSession : IDisposable
         }
         AttachDevice(backend);
 
-        var launch = await new GameLauncher().EnsureForegroundAsync(key,
+        var launch = await new GameLauncher().EnsureForegroundAsync(adb,
             _resources.Config.Device.GamePackageName,
             _resources.Config.Device.GameStartTimeoutMs, token).ConfigureAwait(false);
         if (!launch.Success)
@@ -201,7 +201,7 @@ public sealed class DeviceSession : IDisposable
         }
 
         var vision = _resources.Vision.SelfCheck();
-        if (!vision.Item1) return new TaskStartResult(false, vision.Item2);
+        if (!vision.Ok) return new TaskStartResult(false, vision.Message);
 
         var creation = _taskFactory(Profile);
         if (creation.Errors.Count > 0) return new TaskStartResult(false, string.Join(Environment.NewLine, creation.Errors));
