@@ -34,15 +34,15 @@ public sealed class HalconVisionEngine : IDisposable
     public string ProfileSummary => _activeProfile?.Summary ?? "";
     public string? ProfileWarning => _activeProfile?.Warning;
     public int LoadedCount { get { lock (_sync) return _models.Values.Sum(models => models.Count); } }
-    public bool HasTemplate(string name) { lock (_sync) return _models.TryGetValue(name, out var x) && x.Count > 0; }
+    public bool HasTemplate(string name) { lock (_sync) return _models.TryGetValue(name, out var models) && models.Count > 0; }
 
     public FrameContext CreateFrame(byte[] png)
     {
         var (pixels, width, height) = PngGray.Decode(png);
         HObject src;
-        var h = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-        try { HOperatorSet.GenImage1(out src, "byte", width, height, new HTuple(h.AddrOfPinnedObject())); }
-        finally { h.Free(); }
+        var handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        try { HOperatorSet.GenImage1(out src, "byte", width, height, new HTuple(handle.AddrOfPinnedObject())); }
+        finally { handle.Free(); }
         HObject img = src;
         if (width != _referenceWidth || height != _referenceHeight)
         {
@@ -202,16 +202,16 @@ public sealed class HalconVisionEngine : IDisposable
         HObject? searchImage = null;
         try
         {
-            var searchImage2 = frame.Image;
-            var sr = model.SearchRegion;
-            if (sr is { Length: 4 })
+            var image = frame.Image;
+            var searchRegion = model.SearchRegion;
+            if (searchRegion is { Length: 4 })
             {
-                HOperatorSet.GenRectangle1(out var region, sr[1], sr[0], sr[1] + sr[3], sr[0] + sr[2]);
-                try { HOperatorSet.ReduceDomain(frame.Image, region, out var reduced); searchImage = reduced; searchImage2 = reduced; }
+                HOperatorSet.GenRectangle1(out var region, searchRegion[1], searchRegion[0], searchRegion[1] + searchRegion[3], searchRegion[0] + searchRegion[2]);
+                try { HOperatorSet.ReduceDomain(frame.Image, region, out var reduced); searchImage = reduced; image = reduced; }
                 finally { region.Dispose(); }
             }
             // 探针只需“找出你像不像”，用宽松的公共阈值 + 单档，得到与模型阈值无关的相关度
-            HOperatorSet.FindNccModel(searchImage2, model.ModelId, -0.05, 0.1, 0.1, 1, 0.5, "true", 0, out var rows, out var cols, out var angles, out var score);
+            HOperatorSet.FindNccModel(image, model.ModelId, -0.05, 0.1, 0.1, 1, 0.5, "true", 0, out var rows, out var cols, out var angles, out var score);
             try { return rows.Length == 0 ? 0.0 : score.D; }
             finally { rows.Dispose(); cols.Dispose(); angles.Dispose(); score.Dispose(); }
         }
@@ -296,22 +296,21 @@ public sealed class HalconVisionEngine : IDisposable
         HObject? searchImage = null;
         try
         {
-            var searchImage2 = frame.Image;
-            var sr = regionOverride ?? model.SearchRegion;
-            if (sr is { Length: 4 })
+            var image = frame.Image;
+            var searchRegion = regionOverride ?? model.SearchRegion;
+            if (searchRegion is { Length: 4 })
             {
-                var region2 = sr;
-                HOperatorSet.GenRectangle1(out var region, region2[1], region2[0], region2[1] + region2[3], region2[0] + region2[2]);
+                HOperatorSet.GenRectangle1(out var region, searchRegion[1], searchRegion[0], searchRegion[1] + searchRegion[3], searchRegion[0] + searchRegion[2]);
                 try
                 {
                     HOperatorSet.ReduceDomain(frame.Image, region, out var reduced);
                     searchImage = reduced;
-                    searchImage2 = reduced;
+                    image = reduced;
                 }
                 finally { region.Dispose(); }
             }
 
-            HOperatorSet.FindNccModel(searchImage2, model.ModelId, -0.05, 0.1, 0.1, 1, 0.5, "true", 0, out var rows, out var cols, out var angles, out var scores);
+            HOperatorSet.FindNccModel(image, model.ModelId, -0.05, 0.1, 0.1, 1, 0.5, "true", 0, out var rows, out var cols, out var angles, out var scores);
             try
             {
                 if (rows.Length == 0 || scores.D < model.Threshold) return null;
@@ -348,8 +347,7 @@ public sealed class HalconVisionEngine : IDisposable
             var searchFrame = frame.Image;
             if (searchRegion is { Length: 4 })
             {
-                var roi = searchRegion;
-                HOperatorSet.GenRectangle1(out var region, roi[1], roi[0], roi[1] + roi[3], roi[0] + roi[2]);
+                HOperatorSet.GenRectangle1(out var region, searchRegion[1], searchRegion[0], searchRegion[1] + searchRegion[3], searchRegion[0] + searchRegion[2]);
                 try
                 {
                     HOperatorSet.ReduceDomain(frame.Image, region, out var reduced);

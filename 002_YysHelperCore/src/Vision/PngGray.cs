@@ -38,10 +38,10 @@ internal static class PngGray
                 for (var col = 0; col < width; col++)
                 {
                     var px = src + col * 4;
-                    var b = raw[px];
-                    var gg = raw[px + 1];
+                    var blue = raw[px];
+                    var green = raw[px + 1];
                     var red = raw[px + 2];
-                    gray[dst + col] = (byte)((b * 114 + gg * 587 + red * 299) / 1000);
+                    gray[dst + col] = (byte)((blue * 114 + green * 587 + red * 299) / 1000);
                 }
             }
 

@@ -184,12 +184,12 @@ public static class StarRowDetector
                 }
             }
             if (samples == 0) continue;
-            var average = (red / samples, green / samples, blue / samples);
-            var brightness = Math.Max(average.Item1, Math.Max(average.Item2, average.Item3));
-            var darkness = Math.Min(average.Item1, Math.Min(average.Item2, average.Item3));
+            var average = (R: red / samples, G: green / samples, B: blue / samples);
+            var brightness = Math.Max(average.R, Math.Max(average.G, average.B));
+            var darkness = Math.Min(average.R, Math.Min(average.G, average.B));
             var chroma = brightness - darkness;
             // 饱和且偏红的槽位为激活星位；暗红灰是未激活星位。
-            if (chroma >= 60 && average.Item1 > average.Item2 && average.Item1 > average.Item3) filled++;
+            if (chroma >= 60 && average.R > average.G && average.R > average.B) filled++;
         }
         return filled;
     }

@@ -181,9 +181,8 @@ public sealed class TemplateStore
             {
                 try
                 {
-                    string corruptPath = IndexPath;
                     System.IO.File.Copy(
-                        corruptPath,
+                        IndexPath,
                         $"{IndexPath}.corrupt-{DateTime.Now:yyyyMMdd_HHmmss_fff}",
                         overwrite: true);
                 }
