@@ -6,7 +6,7 @@ using System.Drawing.Imaging;
 namespace YysHelper.Core.Vision;
 
 /// <summary>
-/// 按「区域+旋转方向」缓存同一帧的 OCR 结果，避免对未变化的画面重复识别。
+/// 按「区域+放大倍数」缓存同一帧的 OCR 结果，避免对未变化的画面重复识别。
 /// 判等使用像素亮度指纹：只有确认是同一帧时才回放缓存，条目超过 TTL 即淘汰。
 /// </summary>
 public static class OcrFrameCache

@@ -4,7 +4,7 @@ using System.Drawing;
 namespace YysHelper.Core.Vision;
 
 /// <summary>
-/// 区域 OCR：按三种旋转方向分别识别，结果去重合并，并按帧缓存。
+/// 区域 OCR：按三种放大倍数分别识别，结果去重合并，并按帧缓存。
 /// </summary>
 public static class OcrLineReader
 {
@@ -28,9 +28,9 @@ public static class OcrLineReader
             }
         }
 
-        foreach (var rotation in new[] { 1, 2, 3 })
+        foreach (var scale in new[] { 1, 2, 3 })
         {
-            foreach (var line in WindowsOcrReader.Read(png, region, rotation))
+            foreach (var line in WindowsOcrReader.Read(png, region, scale))
             {
                 if (!ContainsSameLine(merged, line))
                 {
