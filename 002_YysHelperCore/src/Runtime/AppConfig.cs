@@ -116,7 +116,7 @@ public sealed class DeviceConfig
     /// <summary>
     /// 未配置 AdbPort 时，按顺序尝试的 127.0.0.1 端口。
     /// </summary>
-    public int[] Ports { get; set; } = [0x4000, 0x4020, 0x4040, 0x4060, 7555, 5555];
+    public int[] Ports { get; set; } = [16384, 16416, 16448, 16480, 7555, 5555];
 
     /// <summary>连接超时（毫秒）。</summary>
     public int ConnectTimeoutMs { get; set; } = 15000;
