@@ -155,15 +155,15 @@ public sealed class ScrcpyVideoSession
             if (_bitRate > 0) serverArgs.Add($"video_bit_rate={_bitRate}");
             serverArgs.Add("video_codec=h264");
             var gameDisplayId = ResolveGameDisplayId();
-            if (gameDisplayId is int didValue)
+            if (gameDisplayId is int displayId)
             {
-                serverArgs.Add($"display_id={didValue}");
+                serverArgs.Add($"display_id={displayId}");
             }
-            foreach (var a in serverArgs) psi.ArgumentList.Add(a);
+            foreach (var arg in serverArgs) psi.ArgumentList.Add(arg);
             _serverProc = Process.Start(psi) ?? throw new InvalidOperationException("无法启动 adb shell app_process");
             // drain stdout/stderr so the adb shell process never blocks on a full pipe
-            _ = Task.Run(() => DrainAsync(_serverProc!.StandardOutput, "server"), CancellationToken.None);
-            _ = Task.Run(() => DrainAsync(_serverProc!.StandardError, "server!"), CancellationToken.None);
+            _ = Task.Run(() => Drain(_serverProc!.StandardOutput, "server"), CancellationToken.None);
+            _ = Task.Run(() => Drain(_serverProc!.StandardError, "server!"), CancellationToken.None);
 
             using var acceptCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             acceptCts.CancelAfter(TimeSpan.FromSeconds(10));
@@ -357,7 +357,7 @@ public sealed class ScrcpyVideoSession
         }
     }
 
-    private void DrainAsync(StreamReader reader, string tag)
+    private void Drain(StreamReader reader, string tag)
     {
         try
         {

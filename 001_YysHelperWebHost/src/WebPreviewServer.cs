@@ -560,14 +560,14 @@ public sealed class WebPreviewServer
 
     private static int FindFreePort(int start, bool anyInterface = false)
     {
-        for (var p = start; p < start + 10; p++)
+        for (var port = start; port < start + 10; port++)
         {
             try
             {
-                var l = new TcpListener(anyInterface ? IPAddress.Any : IPAddress.Loopback, p);
-                l.Start();
-                l.Stop();
-                return p;
+                var listener = new TcpListener(anyInterface ? IPAddress.Any : IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return port;
             }
             catch (SocketException) { }
         }
